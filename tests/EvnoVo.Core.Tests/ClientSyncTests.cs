@@ -105,10 +105,4 @@ public class ClientSyncTests
         ClientSync.ExtractFromBase(zip, sha, target, ["data/things/1098/things.dat"], null, CancellationToken.None);
         Assert.Equal("base data/things/1098/things.dat", File.ReadAllText(Path.Combine(target, "data/things/1098/things.dat")));
     }
-
-    /// <summary>Reports at once, unlike Progress, so the test sees every step in order.</summary>
-    private sealed class Inline(List<SyncProgress> reports) : IProgress<SyncProgress>
-    {
-        public void Report(SyncProgress value) => reports.Add(value);
-    }
 }

@@ -72,3 +72,9 @@ public sealed class LocalHttp : IDisposable
 
     public void Dispose() => listener.Close();
 }
+
+/// <summary>Reports at once, unlike Progress, so the test sees every step in order.</summary>
+public sealed class Inline(List<SyncProgress> reports) : IProgress<SyncProgress>
+{
+    public void Report(SyncProgress value) => reports.Add(value);
+}
