@@ -141,7 +141,7 @@ public partial class App : Application
         {
             if (arguments.Length > 1 && !arguments[1].StartsWith("--", StringComparison.Ordinal))
                 settings.Channel = GitSource.ChannelFromId(arguments[1]).Id;
-            await Updater.RunAsync(settings, arguments.Contains("--verificar"), new Progress<UpdateProgress>(), CancellationToken.None);
+            await Updater.RunAsync(settings, arguments.Contains("--verificar"), new Progress<SyncProgress>(), CancellationToken.None);
             if (arguments.Contains("--jogar"))
                 Updater.LaunchClient(settings, false);
             return 0;
