@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using EvnoVo.Core;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace EvnoVo;
 
@@ -28,6 +30,11 @@ public partial class MainWindow : Window
     private Aviso? aviso;
     private SyncProgress? progress;
     private bool busy;
+    private WebView2? web;
+    private readonly TaskCompletionSource pageReady = new();
+
+    /// <summary>The page in Assets/ is served under this name, never from the network.</summary>
+    private const string PageHost = "evnovo.local";
 
     public MainWindow(string[] args)
     {
@@ -35,7 +42,14 @@ public partial class MainWindow : Window
         screenshot = ScreenshotRequest.Parse(args);
         shell = screenshot is not null && Enum.TryParse(screenshot.Page, true, out Shell page) && Enum.IsDefined(page)
             ? page
-            : Shell.Classic;
+            : LauncherShell.Choose(commandLine.Contains("--classico"),
+                LauncherShell.Probe(() => CoreWebView2Environment.GetAvailableBrowserVersionString()));
+        if (shell == Shell.Web)
+        {
+            web = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.FromArgb(0x10, 0x12, 0x18) };
+            Root.Children.Add(web);
+            Classic.Visibility = Visibility.Collapsed;
+        }
         if (screenshot is { Maximized: true })
             WindowState = WindowState.Maximized;
         else if (screenshot is { Width: { } width, Height: { } height })
@@ -51,6 +65,8 @@ public partial class MainWindow : Window
     {
         try
         {
+            if (web is not null)
+                await StartWebAsync(web);
             Paint();
             manifestUrl = GitSource.ManifestUrl(settings);
             var manifestLoad = Quietly("manifesto", () => PlayerSync.FetchManifestAsync(manifestUrl, CancellationToken.None));
@@ -79,6 +95,41 @@ public partial class MainWindow : Window
         Paint();
         if (screenshot is not null)
             await CaptureAsync(screenshot.Output);
+    }
+
+    /// <summary>
+    /// The web shell: WebView2 showing Assets/launcher.html, its commands read with WebBridge.Command. A
+    /// runtime that does not start leaves the classic shell in its place.
+    /// </summary>
+    private async Task StartWebAsync(WebView2 view)
+    {
+        try
+        {
+            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Settings.Folder, "WebView2"));
+            await view.EnsureCoreWebView2Async(environment);
+            view.CoreWebView2.WebMessageReceived += (_, e) => _ = WebBridge.Command(e.WebMessageAsJson) switch
+            {
+                "jogar" => PlayAsync(),
+                "entrar" => EnterAsync(),
+                "verificar" => VerifyAsync(),
+                _ => Task.CompletedTask,
+            };
+            view.CoreWebView2.NavigationCompleted += (_, _) =>
+            {
+                Paint();
+                pageReady.TrySetResult();
+            };
+            view.CoreWebView2.SetVirtualHostNameToFolderMapping(PageHost, Path.Combine(AppContext.BaseDirectory, "Assets"),
+                CoreWebView2HostResourceAccessKind.Deny);
+            view.CoreWebView2.Navigate($"https://{PageHost}/launcher.html");
+        }
+        catch (Exception error)
+        {
+            Log.Write("janela web indisponivel, abrindo a classica: " + error.Message);
+            Root.Children.Remove(view);
+            web = null;
+            Classic.Visibility = Visibility.Visible;
+        }
     }
 
     private static async Task<T?> Quietly<T>(string what, Func<Task<T>> load) where T : class
@@ -260,11 +311,13 @@ public partial class MainWindow : Window
     private void Say(string text)
     {
         MessageText.Text = text;
+        web?.CoreWebView2?.PostWebMessageAsJson(WebBridge.MessageJson(text));
     }
 
     private void Paint()
     {
         WebState state = State();
+        web?.CoreWebView2?.PostWebMessageAsJson(WebBridge.Json(state));
         VersionText.Text = $"{Brand.LauncherName} {state.Versao}";
         TitleText.Text = state.Titulo;
         DetailText.Text = state.Detalhe;
@@ -345,6 +398,14 @@ public partial class MainWindow : Window
         try
         {
             await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+            if (web?.CoreWebView2 is { } page)
+            {
+                await pageReady.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                await using var capture = File.Create(output);
+                await page.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, capture);
+                Application.Current.Shutdown();
+                return;
+            }
             var target = (FrameworkElement)Content;
             var dpi = VisualTreeHelper.GetDpi(this);
             var bitmap = new RenderTargetBitmap((int)(target.ActualWidth * dpi.DpiScaleX), (int)(target.ActualHeight * dpi.DpiScaleY),
