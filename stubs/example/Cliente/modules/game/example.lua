@@ -1,0 +1,2 @@
+-- The example channel's one module.
+print("Zensarel example module")
