@@ -250,7 +250,7 @@ public partial class MainWindow : Window
     private void Show(SyncProgress value)
     {
         progress = value;
-        Paint();
+        Paint(lists: false);
     }
 
     private void OnPlay(object sender, RoutedEventArgs e) => _ = PlayAsync();
@@ -314,7 +314,8 @@ public partial class MainWindow : Window
         web?.CoreWebView2?.PostWebMessageAsJson(WebBridge.MessageJson(text));
     }
 
-    private void Paint()
+    /// <summary>Paints the state; progress reports leave the lists, emblem and news as they are.</summary>
+    private void Paint(bool lists = true)
     {
         WebState state = State();
         web?.CoreWebView2?.PostWebMessageAsJson(WebBridge.Json(state));
@@ -332,6 +333,8 @@ public partial class MainWindow : Window
         ServerText.Foreground = state.Servidor?.Online == true ? Brushes.LightGreen : Brushes.IndianRed;
         MotdText.Text = status?.Info?.Motd;
 
+        if (!lists)
+            return;
         CharacterCard.Visibility = state.Personagem is null ? Visibility.Collapsed : Visibility.Visible;
         CharacterKicker.Text = state.Personagem?.Kicker;
         CharacterName.Text = state.Personagem?.Nome;
