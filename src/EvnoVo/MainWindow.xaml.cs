@@ -22,7 +22,6 @@ public partial class MainWindow : Window
     private readonly Shell shell;
     private readonly Settings settings = Settings.Load();
     private readonly TaskCompletionSource opening = new();
-    private Uri? manifestUrl;
     private ClientManifest? manifest;
     private IReadOnlyList<PatchNote> notes = [];
     private StatusResult? status;
@@ -68,17 +67,16 @@ public partial class MainWindow : Window
             if (web is not null)
                 await StartWebAsync(web);
             Paint();
-            manifestUrl = GitSource.ManifestUrl(settings);
-            var manifestLoad = Quietly("manifesto", () => PlayerSync.FetchManifestAsync(manifestUrl, CancellationToken.None));
-            var notesLoad = Quietly("notas", () => PatchNotes.FetchAsync(PatchNotes.ApiUrl(manifestUrl.ToString()), CancellationToken.None));
-            var statusLoad = QueryStatusAsync();
+            var manifestLoad = Quietly("manifesto", () => PlayerSync.FetchManifestAsync(GitSource.ManifestUrl(settings), CancellationToken.None));
+            var notesLoad = Quietly("notas", () => PatchNotes.FetchAsync(PatchNotes.ApiUrl(GitSource.ManifestUrl(settings).ToString()), CancellationToken.None));
+            var statusLoad = Quietly("servidor", QueryStatusAsync);
             LastCharacter? fromClient = null;
             foreach (string folder in LastCharacterFile.ClientWriteDirectories())
                 fromClient = LastCharacterFile.Newest(fromClient, LastCharacterFile.Read(Path.Combine(folder, LastCharacterFile.FileName), DateTimeOffset.Now));
             character = settings.LastCharacter = LastCharacterFile.Newest(fromClient, settings.LastCharacter);
             manifest = await manifestLoad;
             notes = await notesLoad ?? [];
-            status = await statusLoad;
+            status = await statusLoad ?? new StatusResult(false, null, null, "status unavailable");
             aviso = commandLine.Contains("--testar-aviso") ? Novidades.Montar(true, notes) : Novidades.Verificar(settings, manifest?.Commit, notes);
             settings.Save();
             Paint();
@@ -158,11 +156,12 @@ public partial class MainWindow : Window
     {
         string? current = Environment.ProcessPath;
         LauncherEntry? entry = manifest?.Launcher;
-        if (current is null || entry is null || manifestUrl is null
+        if (current is null || entry is null
             || !SelfUpdate.Needed(entry, typeof(MainWindow).Assembly.GetName().Version!, settings.RejectedVersion))
             return;
         try
         {
+            Uri manifestUrl = GitSource.ManifestUrl(settings);
             await SelfUpdate.WarmUpStopPathAsync();
             busy = true;
             string staged = await SelfUpdate.DownloadAsync(entry, manifestUrl, current,
@@ -304,7 +303,7 @@ public partial class MainWindow : Window
 
     private string[][] UpdateMeta() => settings.LastUpdate is not { } last ? [] :
     [
-        ["Channel", last.Channel], ["Files", last.Files.ToString(CultureInfo.CurrentCulture)],
+        ["Channel", GitSource.Channels.FirstOrDefault(channel => channel.Id == last.Channel)?.Label ?? last.Channel], ["Files", last.Files.ToString(CultureInfo.CurrentCulture)],
         ["Downloaded", PlayerTexts.Bytes(last.Bytes)], ["Finished", last.FinishedAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)],
     ];
 
