@@ -114,7 +114,8 @@ public class UpdaterTests
 
         // The client's stand-in records the arguments it was started with, in its own folder.
         var client = temp.Write("game/" + ClientSync.ClientExecutable, "#!/bin/sh\necho \"$@\" > arguments.txt\n");
-        File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         using (var process = Updater.LaunchClient(settings, true))
             process.WaitForExit();
 
