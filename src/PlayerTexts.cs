@@ -58,7 +58,7 @@ public static partial class PlayerTexts
     }
 
     /// <summary>Caminho de disco ou de rede, com barra ou barra invertida.</summary>
-    [GeneratedRegex(@"(?:[A-Za-z]:|\\\\)[\\/][^\s""'<>|?*]*")]
+    [GeneratedRegex(@"(?:[A-Za-z]:[\\/]|\\\\)[^\s""'<>|?*]*")]
     private static partial Regex AbsolutePath();
 
     /// <summary>

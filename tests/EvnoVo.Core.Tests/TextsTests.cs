@@ -52,6 +52,7 @@ public class TextsTests
         Assert.Equal("", PlayerTexts.FriendlyFile(" "));
         Assert.Equal(@"Cannot write (game folder)\init.lua or (game folder)",
             PlayerTexts.HidePaths(@"Cannot write C:\Games\Zensarel\init.lua or D:\other\x", @"C:\Games\", @"C:\Games\Zensarel"));
+        Assert.Equal("Cannot read (game folder)", PlayerTexts.HidePaths(@"Cannot read \\nas\jogos\init.lua"));
         Assert.Equal(("1023 B", "2 KB", "1.5 MB", "1.00 GB"), (PlayerTexts.Bytes(1023), PlayerTexts.Bytes(1536),
             PlayerTexts.Bytes(1572864), PlayerTexts.Bytes(1L << 30)));
         Assert.Equal("Downloads 2 files (2 KB)", PlayerTexts.NotInstalled(new ClientManifest("c", "base.zip",
