@@ -67,14 +67,14 @@ public static partial class PlayerTexts
     /// </summary>
     public static string Bytes(long bytes) => bytes switch
     {
-        >= 1024L * 1024 * 1024 => (bytes / (1024.0 * 1024 * 1024)).ToString("0.00", Brazil) + " GB",
-        >= 1024L * 1024 => (bytes / (1024.0 * 1024)).ToString("0.0", Brazil) + " MB",
-        >= 1024 => (bytes / 1024.0).ToString("0", Brazil) + " KB",
+        >= 1024L * 1024 * 1024 => (bytes / (1024.0 * 1024 * 1024)).ToString("0.00", English) + " GB",
+        >= 1024L * 1024 => (bytes / (1024.0 * 1024)).ToString("0.0", English) + " MB",
+        >= 1024 => (bytes / 1024.0).ToString("0", English) + " KB",
         _ => bytes + " B",
     };
 
     /// <summary>
-    /// The field is named Brazil but holds en-US, so sizes use a dot as the decimal separator.
+    /// English (en-US), so sizes use a dot as the decimal separator.
     /// </summary>
-    private static readonly CultureInfo Brazil = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo English = CultureInfo.GetCultureInfo("en-US");
 }
