@@ -5,8 +5,8 @@ namespace EvnoVo.Core;
 
 /// <summary>O estado que o launcher pinta na janela web.</summary>
 public sealed record WebState(string Versao, string Estado, string Titulo, string Detalhe,
-    double? Progresso, IReadOnlyList<string[]> ? Meta, string Botao, string SubBotao,
-    WebServer ? Servidor, WebCharacter ? Personagem, IReadOnlyList<WebNote> Noticias, Aviso? Aviso)
+    double? Progresso, IReadOnlyList<string[]>? Meta, string Botao, string SubBotao,
+    WebServer? Servidor, WebCharacter? Personagem, IReadOnlyList<WebNote> Noticias, Aviso? Aviso)
 {
     /// <summary>
     /// Serialized as "tipo" so the window can tell state messages from "mensagem" ones.
@@ -41,7 +41,7 @@ public static class WebBridge
         => JsonSerializer.Serialize(new { tipo = "mensagem", texto = text }, Options);
 
     /// <summary>O comando que o front manda; null se a mensagem não traz um.</summary>
-    public static string ? Command(string json)
+    public static string? Command(string json)
     {
         // Malformed text from the window is treated as no command rather than thrown to the
         // caller.
