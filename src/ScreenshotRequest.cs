@@ -21,7 +21,7 @@ public sealed record ScreenshotRequest(string Page, string Output, double? Width
         // Integer style only, so "1280.5x720" is rejected, as is any size outside 640x480 to
         // 7680x4320.
         return size.Length == 2 && double.TryParse(size[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var width) &&
-            double.TryParse(size[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var height) && width is >= 640 and <= 7680 && height is >= 480 and <= 4320
+            double.TryParse(size[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var height) && width is >= ResponsiveLayout.MinimumWidth and <= 7680 && height is >= ResponsiveLayout.MinimumHeight and <= 4320
             ? new(page, output, width, height, false) : null;
     }
 }
