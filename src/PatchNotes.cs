@@ -139,7 +139,7 @@ public static class PatchNotes
             UserAgent =
             {
                 new System.Net.Http.Headers.ProductInfoHeaderValue(
-                    "EvnoVo",
+                    Brand.LauncherName,
                     typeof(PatchNotes).Assembly.GetName().Version!.ToString(3)),
             },
         },

@@ -85,7 +85,7 @@ public partial class App : Application
         }
 
         string? confirmPath = null;
-        int confirmIndex = Array.IndexOf(args!, "--confirmar");
+        int confirmIndex = Array.IndexOf(args!, SelfUpdate.ConfirmArgument);
         if (confirmIndex >= 0 && confirmIndex + 1 < args!.Length)
         {
             confirmPath = args[confirmIndex + 1];
@@ -148,7 +148,7 @@ public partial class App : Application
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException
             or InvalidDataException or ArgumentException or Win32Exception or HttpRequestException or JsonException
-            or System.Collections.Generic.KeyNotFoundException)
+            or KeyNotFoundException)
         {
             Log.Write("atualizacao sem janela falhou: " + error);
             return 1;
