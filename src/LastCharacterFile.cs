@@ -169,8 +169,7 @@ public static partial class LastCharacterFile
     // Roupa só inteira: tipo entre 1 e 65535, as demais partes entre 0 e 255; qualquer falta descarta a roupa.
     private static CharacterOutfit? Outfit(JsonElement root)
     {
-        JsonElement outfit;
-        if (!root.TryGetProperty("outfit", out outfit) || outfit.ValueKind is not JsonValueKind.Object)
+        if (!root.TryGetProperty("outfit", out JsonElement outfit) || outfit.ValueKind is not JsonValueKind.Object)
             return null;
         long?[] parts = new[] { "type", "head", "body", "legs", "feet", "addons" }.Select(part => Integer(outfit, part)).ToArray();
         // "is not > 0" also rejects a missing type, and "is not >= 0" rejects a missing part.
